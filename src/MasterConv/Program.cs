@@ -1,0 +1,170 @@
+using System;
+using System.IO;
+using System.Text;
+using Newtonsoft.Json;
+using System.Configuration;
+
+namespace MasterConv
+{
+    class Program
+    {
+        /// <summary>
+        /// dropbox情報格納クラス
+        /// </summary>
+        public class DropboxInfo
+        {
+            public class Kind
+            {
+                public string path = string.Empty;
+                public string subscription_type = string.Empty;
+                public long host;
+                public bool is_team = false;
+            }
+
+            public Kind personal;
+            public Kind business;
+        }
+
+        static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("マスターデータをコンバートします。\n");
+
+                Console.WriteLine("MasterConv [-dcd] [-v[バージョン]] [-client フォルダ名] 定義ファイル名\n");
+
+                Console.WriteLine("-v[バージョン]     マスターデータバージョン指定。例 -v1.0.1");
+                Console.WriteLine("-dcd               定義ファイルをカレントフォルダーに設定する");
+                Console.WriteLine("-client フォルダ名 MTC-Clientのパスを指定する(gitクローン先)");
+                return 0;
+            }
+
+            // MTC-ClinetのフォルダをApp.configから取得する
+            string mtcClinetFolder = ConfigurationManager.AppSettings["Mtc-Client"];
+
+            // DropBoxのパスを取得する
+            string dropBoxFolder = GetMTCClinetFolder();
+            if (string.IsNullOrEmpty(dropBoxFolder))
+            {
+                Console.WriteLine("DropBoxのパスが見つかりません。");
+                return 1;
+            }
+            dropBoxFolder += "\\MTC-Developer";
+            if (string.IsNullOrEmpty(dropBoxFolder))
+            {
+                dropBoxFolder = ".\\";
+            }
+
+            int allErrorCnt = 0;
+            bool isChangeFlag = false;
+            bool clientFlag = false;
+            string version = ConfigurationManager.AppSettings["Mtc-Version"];
+            foreach (string filename in args)
+            {
+                if (filename == "-dcd")
+                {
+                    isChangeFlag = true;
+                    continue;
+                }
+                else if (filename == "-client")
+                {
+                    clientFlag = true;
+                    continue;
+                }
+                else if (filename.IndexOf("-v") == 0)
+                {
+                    version = filename.Substring(2).Trim();
+                }
+                else if(clientFlag == true)
+                {
+                    mtcClinetFolder = filename;
+                    clientFlag = false;
+                    continue;
+                }
+                else
+                {
+                    if(string.IsNullOrEmpty(mtcClinetFolder))
+                    {
+                        Console.WriteLine(string.Format("Warning: MtcClientのパスが設定されていません。"));
+                    }
+                    if (string.IsNullOrEmpty(version))
+                    {
+                        Console.WriteLine(string.Format("Warning: Versionが設定されていません。"));
+                    }
+
+                    string filename2 = filename.Replace("${MTC-Developer}", dropBoxFolder)
+                                                .Replace("${Version}", version)
+                                                .Replace("${MTC-Client}", mtcClinetFolder);
+                    string currentFolder = Path.GetDirectoryName(filename2);
+                    if (string.IsNullOrEmpty(currentFolder))
+                    {
+                        currentFolder = "./";
+                    }
+                    string file = Path.GetFileName(filename2);
+                    string[] filenames = Directory.GetFiles(currentFolder, file, SearchOption.AllDirectories);
+                    string tmpFolder = Environment.CurrentDirectory;
+                    foreach (string name in filenames)
+                    {
+                        Converter converter = new Converter();
+                        converter.SetCurrentFolder(dropBoxFolder);
+                        converter.SetVersionFolder(version);
+                        converter.SetDefineChangeDirectoryFlag(isChangeFlag);
+                        converter.SetMtcClientFolder(mtcClinetFolder);
+                        converter.Execute(name);
+                        allErrorCnt += converter.errorCnt;
+                        Console.WriteLine("");
+                    }
+                }
+            }
+            if(allErrorCnt != 0)
+            {
+                Console.WriteLine(string.Format("ERROR: {0}箇所のエラーがありました。", allErrorCnt));
+            }
+            return 0;
+        }
+
+        private static string GetMTCClinetFolder()
+        {
+            string result = GetMTCClinetFolderSub("APPDATA");
+            if (!string.IsNullOrEmpty(result))
+            {
+                return result;
+            }
+
+            result = GetMTCClinetFolderSub("LOCALAPPDATA");
+            return result;
+        }
+
+        private static string GetMTCClinetFolderSub(string envName)
+        {
+            // JSONファイルから取得する
+            string file = Environment.GetEnvironmentVariable(envName) + "\\Dropbox\\info.json";
+            string folder = string.Empty;
+
+            try
+            {
+                // JSONファイル読み込み
+                Encoding enc = Encoding.GetEncoding("utf-8");
+                using (StreamReader sr = new StreamReader(file, enc))
+                {
+                    string json = sr.ReadToEnd();
+
+                    DropboxInfo info = JsonConvert.DeserializeObject<DropboxInfo>(json);
+                    if (info.business != null)
+                    {
+                        folder = info.business.path;
+                    }
+                    else if (info.personal != null)
+                    {
+                        folder = info.personal.path;
+                    }
+
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return folder;
+        }
+    }
+}
