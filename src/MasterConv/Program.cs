@@ -49,7 +49,7 @@ namespace MasterConv
                 Console.WriteLine("DropBoxのパスが見つかりません。");
                 return 1;
             }
-            dropBoxFolder += "\\MTC-Developer";
+            dropBoxFolder = Path.Combine(dropBoxFolder, "MTC-Developer");
             if (string.IsNullOrEmpty(dropBoxFolder))
             {
                 dropBoxFolder = ".\\";
@@ -138,7 +138,7 @@ namespace MasterConv
         private static string GetMTCClinetFolderSub(string envName)
         {
             // JSONファイルから取得する
-            string file = Environment.GetEnvironmentVariable(envName) + "\\Dropbox\\info.json";
+            string file = Path.Combine(Environment.GetEnvironmentVariable(envName) ?? "", "Dropbox", "info.json");
             string folder = string.Empty;
 
             try
