@@ -112,6 +112,7 @@ namespace MasterConv
                         converter.SetMtcClientFolder(mtcClinetFolder);
                         converter.Execute(name);
                         allErrorCnt += converter.errorCnt;
+                        Environment.CurrentDirectory = tmpFolder;
                         Console.WriteLine("");
                     }
                 }

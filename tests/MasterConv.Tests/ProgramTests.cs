@@ -61,6 +61,33 @@ namespace MasterConv.Tests
         }
 
         [Fact]
+        public void DcdConvertsEveryMatchInItsOwnFolder()
+        {
+            string dir = ConverterTests.NewFolder();
+            SetDropbox(dir);
+            string sub = Path.Combine(dir, "defs", "sub");
+            Directory.CreateDirectory(sub);
+            foreach (string folder in new[] { Path.GetDirectoryName(sub), sub })
+            {
+                ConverterTests.MakeBook(folder, "xls");
+                File.WriteAllText(Path.Combine(folder, Path.GetFileName(folder) + ".def"), "InputFile\n\tItems.xls\nSheet\n\tItems\n"
+                    + "HeaderDefRow\n\t2\nRow\n\t3\nFormat\n\tID,,numeric\nOutputFile\n\tout.csv\nConv\n");
+            }
+            string start = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                Assert.Equal(0, RunMain(out string output, "-v1", "-client", dir, "-dcd", "defs/*.def"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = start;
+            }
+            Assert.Equal("ID\n1\n", File.ReadAllText(Path.Combine(dir, "defs", "out.csv")));
+            Assert.Equal("ID\n1\n", File.ReadAllText(Path.Combine(sub, "out.csv")));
+        }
+
+        [Fact]
         public void ErrorsAreCountedAndMissingDropboxEndsWithOne()
         {
             string dir = ConverterTests.NewFolder();
