@@ -142,10 +142,7 @@ namespace MasterConv.Tests
         {
             string dir = NewFolder();
             string csv = Path.Combine(dir, "out.csv");
-            File.WriteAllText(Path.Combine(dir, "test.def"), "InputFile\n\t" + Path.Combine(dir, "none.xlsx")
-                + "\nSheet\n\tItems\nFormat\n\tID,$A\nOutputFile\n\t" + csv + "\nConv\n");
-            var converter = new Converter();
-            converter.Execute(Path.Combine(dir, "test.def"));
+            var converter = Run(dir, "InputFile\n\t" + Path.Combine(dir, "none.xlsx") + "\nFormat\n\tID\nOutputFile\n\t" + csv + "\nConv\n");
 
             Assert.Equal(1, converter.errorCnt);
             Assert.Contains("ファイルが見つかりませんでした", converter.logMessage);
