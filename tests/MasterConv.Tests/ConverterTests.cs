@@ -17,10 +17,10 @@ namespace MasterConv.Tests
             sheet.CreateRow(0).CreateCell(0).SetCellValue("アイテム一覧");
             object[][] rows =
             {
-                new object[] { "ID", "名前", "説明", "時間", "有効" },
-                new object[] { 1.0, "剣", "よく切れる\n剣", 0.5, true },
-                new object[] { 2.0, "盾", "", 0.25, false },
-                new object[] { "3", "杖", "魔法", 1.5, 1.0 },
+                new object[] { "ID", "名前", "説明", "時間", "有効", "式" },
+                new object[] { 1.0, "剣", "よく切れる\n剣", 0.5, true, "=\"x\"" },
+                new object[] { 2.0, "盾, 大", "", 0.25, false, "=1/0" },
+                new object[] { "3", "杖", "魔法, 強い", 1.5, 1.0 },
                 new object[] { 4.0, "弓", "よく切れる\n剣", 0.75, 0.0 },
                 new object[] { 5.0, "槍", "突く", 0.125, null },
             };
@@ -37,9 +37,11 @@ namespace MasterConv.Tests
                     ICell cell = row.CreateCell(c);
                     if (v is double d) cell.SetCellValue(d);
                     else if (v is bool b) cell.SetCellValue(b);
+                    else if (((string)v).StartsWith("=")) cell.SetCellFormula(((string)v).Substring(1));
                     else if ((string)v != "") cell.SetCellValue((string)v);
                 }
             }
+            book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
             string path = Path.Combine(dir, "Items." + ext);
             using (var stream = File.Create(path))
             {
@@ -72,11 +74,11 @@ namespace MasterConv.Tests
         {
             string dir = NewFolder();
             string csv = Path.Combine(dir, "out.csv");
-            var converter = Run(dir, "Row\n\t3-4,6\nFormat\n\tID,,numeric;Name,$b,string;Desc,説明,MesNo;Time,$D,time\n"
+            var converter = Run(dir, "Row\n\t3-4,6  # 行\nFormat\n\tID,,numeric;Name,$b,string;Desc,説明,MesNo;Time,$D,time\n"
                 + "TextFooter\n\tEND\nUTF8BOM\n\ttrue\nOutputFile\n\t" + csv + "\nConv\n", ext);
 
             Assert.Equal(0, converter.errorCnt);
-            Assert.Equal("\uFEFFID,Name,Desc,Time\n1,剣,1,12:0:0\n2,盾,0,6:0:0\n4,弓,1,18:0:0\nEND\n",
+            Assert.Equal("\uFEFFID,Name,Desc,Time\n1,剣,1,12:0:0\n2,\"盾, 大\",0,6:0:0\n4,弓,1,18:0:0\nEND\n",
                 Encoding.UTF8.GetString(File.ReadAllBytes(csv)));
         }
 
@@ -110,8 +112,18 @@ namespace MasterConv.Tests
             Run(dir, "Row\n\t3-\nFormat\n\tDesc,説明,MesNo\nOutputFile\n\t" + csv + "\nStringFile\n\t" + strings + "\nConv\n");
 
             Assert.Equal("Desc\n1\n0\n2\n1\n3\n", File.ReadAllText(csv));
-            Assert.Equal(new[] { ",,strings,,,,,", ",,,,,よく切れる\\n剣,よく切れる\\n剣,よく切れる\\n剣", ",,,,,魔法,魔法,魔法", ",,,,,突く,突く,突く" },
+            Assert.Equal(new[] { ",,strings,,,,,", ",,,,,よく切れる\\n剣,よく切れる\\n剣,よく切れる\\n剣", ",,,,,\"魔法, 強い\",\"魔法, 強い\",\"魔法, 強い\"", ",,,,,突く,突く,突く" },
                 File.ReadAllLines(strings).Skip(3));
+        }
+
+        [Fact]
+        public void SecondFormatAfterConvReplacesTheFirst()
+        {
+            string dir = NewFolder();
+            string csv = Path.Combine(dir, "out.csv");
+            Run(dir, "Row\n\t3\nFormat\n\tID,,numeric\nOutputFile\n\t" + csv + "\nConv\nFormat\n\t名前\nConv\n");
+
+            Assert.Equal("名前\n剣\n", File.ReadAllText(csv));
         }
 
         [Fact]
@@ -129,10 +141,13 @@ namespace MasterConv.Tests
         [InlineData("Sheet\n\tNothing\nRow\n\t3\nFormat\n\tID\n")]
         [InlineData("Row\n\t3\nFormat\n\tID,存在しない\n")]
         [InlineData("Row\n\t3\nFormat\n\tName,名前,numeric\n")]
+        [InlineData("Row\n\t3\nFormat\n\t式,$F,numeric\n")]
+        [InlineData("Row\n\t4\nFormat\n\t式,$F\n")]
+        [InlineData("Row\n\t3\nFormat\n\tID\nOutputSheet\n\tA/B\n")]
         public void EachErrorIsCounted(string body)
         {
             string dir = NewFolder();
-            var converter = Run(dir, body + "OutputFile\n\t" + Path.Combine(dir, "out.csv") + "\nConv\n");
+            var converter = Run(dir, body + "OutputFile\n\t" + Path.Combine(dir, "out.xlsx") + "\nConv\n");
 
             Assert.Equal(1, converter.errorCnt);
         }

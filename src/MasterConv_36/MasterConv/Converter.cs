@@ -352,7 +352,7 @@ namespace MasterConv
                         int n = line.IndexOf('#');
                         if (n >= 0)
                         {
-                            line = line.Substring(0, n).Trim();
+                            line = line.Substring(0, n).TrimEnd();
                         }
                         if (line.Length > 0)
                         {
@@ -469,7 +469,7 @@ namespace MasterConv
                                 {
                                     currentState = TokenEnum.Format;
                                     TextHeader = string.Empty;
-                                    TextHeader = string.Empty;
+                                    TextFormat = string.Empty;
                                 }
                                 else
                                 if (string.Compare(line, "TextHeader", StringComparison.OrdinalIgnoreCase) == 0)
@@ -763,7 +763,7 @@ namespace MasterConv
                                     }
                                     if (ColumnParam.ValueType.Numeric == col.type)
                                     {
-                                        if (cell.CellType == NPOI.SS.UserModel.CellType.String)
+                                        if (cellType == NPOI.SS.UserModel.CellType.String)
                                         {
                                             int num = 0;
                                             if (!int.TryParse(cell.StringCellValue, out num))
@@ -780,9 +780,9 @@ namespace MasterConv
                                     else
                                     {
                                         string retStr = ReadMasterDataString(cell);
-                                        if(retStr.Length == 0)
+                                        if(retStr.Length == 0 || retStr.Contains(","))
                                         {
-                                            retStr = "\"\"";
+                                            retStr = "\"" + retStr + "\"";
                                         }
                                         dataList.Add(retStr);
                                     }
@@ -790,7 +790,7 @@ namespace MasterConv
                                 continue;
                             default:
                                 OutputError(string.Format("ERROR:  想定外のデータ シート名={0} 行={1} 列={2}", worksheet.SheetName, rowNo, col.ColumnName));
-                                dataList.Add(cell.StringCellValue);
+                                dataList.Add("");
                                 continue;
                         }
                     }
@@ -902,7 +902,7 @@ namespace MasterConv
             }
             catch (Exception ex2)
             {
-                OutputLog(ex2.ToString());
+                OutputError(ex2.ToString());
             }
         }
 
@@ -965,7 +965,7 @@ namespace MasterConv
                 string fileLabel = System.IO.Path.GetFileNameWithoutExtension(outputFileName);
                 foreach (string str in messageLists)
                 {
-                    sb.AppendLine(string.Format(",,{0},,,{1},{1},{1}", fileLabel, str));
+                    sb.AppendLine(string.Format(",,{0},,,{1},{1},{1}", fileLabel, str.Contains(",") ? "\"" + str + "\"" : str));
                     fileLabel = string.Empty;
                 }
                 ExcelFileOutput(outputFileName, sb);
