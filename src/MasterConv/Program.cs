@@ -39,11 +39,11 @@ namespace MasterConv
                 return 0;
             }
 
-            // MTC-ClinetのフォルダをApp.configから取得する
-            string mtcClinetFolder = ConfigurationManager.AppSettings["Mtc-Client"];
+            // MTC-ClientのフォルダをApp.configから取得する
+            string mtcClientFolder = ConfigurationManager.AppSettings["Mtc-Client"];
 
             // DropBoxのパスを取得する
-            string dropBoxFolder = GetMTCClinetFolder();
+            string dropBoxFolder = GetDropboxFolder();
             if (string.IsNullOrEmpty(dropBoxFolder))
             {
                 Console.WriteLine("DropBoxのパスが見つかりません。");
@@ -56,14 +56,14 @@ namespace MasterConv
             }
 
             int allErrorCnt = 0;
-            bool isChangeFlag = false;
+            bool defineChangeDirectoryFlag = false;
             bool clientFlag = false;
             string version = ConfigurationManager.AppSettings["Mtc-Version"];
             foreach (string filename in args)
             {
                 if (filename == "-dcd")
                 {
-                    isChangeFlag = true;
+                    defineChangeDirectoryFlag = true;
                     continue;
                 }
                 else if (filename == "-client")
@@ -77,13 +77,13 @@ namespace MasterConv
                 }
                 else if(clientFlag == true)
                 {
-                    mtcClinetFolder = filename;
+                    mtcClientFolder = filename;
                     clientFlag = false;
                     continue;
                 }
                 else
                 {
-                    if(string.IsNullOrEmpty(mtcClinetFolder))
+                    if(string.IsNullOrEmpty(mtcClientFolder))
                     {
                         Console.WriteLine(string.Format("Warning: MtcClientのパスが設定されていません。"));
                     }
@@ -94,7 +94,7 @@ namespace MasterConv
 
                     string filename2 = filename.Replace("${MTC-Developer}", dropBoxFolder)
                                                 .Replace("${Version}", version)
-                                                .Replace("${MTC-Client}", mtcClinetFolder);
+                                                .Replace("${MTC-Client}", mtcClientFolder);
                     string currentFolder = Path.GetDirectoryName(filename2);
                     if (string.IsNullOrEmpty(currentFolder))
                     {
@@ -108,8 +108,8 @@ namespace MasterConv
                         Converter converter = new Converter();
                         converter.SetCurrentFolder(dropBoxFolder);
                         converter.SetVersionFolder(version);
-                        converter.SetDefineChangeDirectoryFlag(isChangeFlag);
-                        converter.SetMtcClientFolder(mtcClinetFolder);
+                        converter.SetDefineChangeDirectoryFlag(defineChangeDirectoryFlag);
+                        converter.SetMtcClientFolder(mtcClientFolder);
                         converter.Execute(name);
                         allErrorCnt += converter.errorCnt;
                         Environment.CurrentDirectory = tmpFolder;
@@ -124,19 +124,19 @@ namespace MasterConv
             return 0;
         }
 
-        private static string GetMTCClinetFolder()
+        private static string GetDropboxFolder()
         {
-            string result = GetMTCClinetFolderSub("APPDATA");
+            string result = GetDropboxFolderSub("APPDATA");
             if (!string.IsNullOrEmpty(result))
             {
                 return result;
             }
 
-            result = GetMTCClinetFolderSub("LOCALAPPDATA");
+            result = GetDropboxFolderSub("LOCALAPPDATA");
             return result;
         }
 
-        private static string GetMTCClinetFolderSub(string envName)
+        private static string GetDropboxFolderSub(string envName)
         {
             // JSONファイルから取得する
             string file = Path.Combine(Environment.GetEnvironmentVariable(envName) ?? "", "Dropbox", "info.json");
