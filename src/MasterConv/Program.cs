@@ -85,11 +85,11 @@ namespace MasterConv
                 {
                     if(string.IsNullOrEmpty(mtcClientFolder))
                     {
-                        Console.WriteLine(string.Format("Warning: MtcClientのパスが設定されていません。"));
+                        Console.WriteLine("Warning: MtcClientのパスが設定されていません。");
                     }
                     if (string.IsNullOrEmpty(version))
                     {
-                        Console.WriteLine(string.Format("Warning: Versionが設定されていません。"));
+                        Console.WriteLine("Warning: Versionが設定されていません。");
                     }
 
                     string filename2 = filename.Replace("${MTC-Developer}", dropBoxFolder)
