@@ -67,7 +67,7 @@ namespace MasterConv
         private System.Collections.Generic.List<ColumnParam> validationCheckColumnParamData = new System.Collections.Generic.List<ColumnParam>();
 
         private System.Collections.Generic.List<string> InputSheetNames = new System.Collections.Generic.List<string>();
-        public string CurrentFolder = string.Empty;
+        public string MtcDeveloperFolder = string.Empty;
         public string MtcClientFolder = string.Empty;
         public string VersionFolder = string.Empty;
         private string InputFileName = string.Empty;
@@ -601,10 +601,10 @@ namespace MasterConv
             }
             workbook.Close();
         }
-        private void ReadSheetMasterDataImpl(System.Text.StringBuilder sb, NPOI.SS.UserModel.ISheet worksheet, NPOI.SS.UserModel.ICreationHelper crateHelper)
+        private void ReadSheetMasterDataImpl(System.Text.StringBuilder sb, NPOI.SS.UserModel.ISheet worksheet, NPOI.SS.UserModel.ICreationHelper creationHelper)
         {
-            NPOI.SS.UserModel.IFormulaEvaluator evaluator = crateHelper.CreateFormulaEvaluator();
-            NPOI.SS.UserModel.DataFormatter fromatter = new NPOI.SS.UserModel.DataFormatter();
+            NPOI.SS.UserModel.IFormulaEvaluator evaluator = creationHelper.CreateFormulaEvaluator();
+            NPOI.SS.UserModel.DataFormatter formatter = new NPOI.SS.UserModel.DataFormatter();
             int lastRowNum = worksheet.LastRowNum;
             rowList.Clear();
             ProcessStateRow(RowRange, lastRowNum);
@@ -725,7 +725,7 @@ namespace MasterConv
                                             break;
                                         case ColumnParam.ValueType.String:
                                             {
-                                                string ret = fromatter.FormatCellValue(cell, evaluator);
+                                                string ret = formatter.FormatCellValue(cell, evaluator);
                                                 dataList.Add(ret);
                                             }
                                             break;
@@ -833,10 +833,10 @@ namespace MasterConv
                 else
                 if (fileExt == ".xlsx")
                 {
-                    var hssfworkbook = new NPOI.XSSF.UserModel.XSSFWorkbook();
-                    hssfworkbook.Package.GetPackageProperties().SetCreatedProperty(new DateTime(2018, 06, 27, 3, 0, 0));
-                    hssfworkbook.Package.GetPackageProperties().SetCreatorProperty("MasterConv");
-                    workbook = hssfworkbook;
+                    var xssfWorkbook = new NPOI.XSSF.UserModel.XSSFWorkbook();
+                    xssfWorkbook.Package.GetPackageProperties().SetCreatedProperty(new DateTime(2018, 06, 27, 3, 0, 0));
+                    xssfWorkbook.Package.GetPackageProperties().SetCreatorProperty("MasterConv");
+                    workbook = xssfWorkbook;
                 }
                 if (workbook != null)
                 {
@@ -995,11 +995,11 @@ namespace MasterConv
 
         string FileReplacement(string filename)
         {
-            return filename.Replace("${MTC-Developer}", CurrentFolder).Replace("${Version}", this.VersionFolder).Replace("${MTC-Client}", this.MtcClientFolder);
+            return filename.Replace("${MTC-Developer}", MtcDeveloperFolder).Replace("${Version}", this.VersionFolder).Replace("${MTC-Client}", this.MtcClientFolder);
         }
-        public void SetCurrentFolder(string folder)
+        public void SetMtcDeveloperFolder(string folder)
         {
-            CurrentFolder = folder;
+            MtcDeveloperFolder = folder;
         }
         public void SetVersionFolder(string folder)
         {

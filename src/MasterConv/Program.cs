@@ -106,7 +106,7 @@ namespace MasterConv
                     foreach (string name in filenames)
                     {
                         Converter converter = new Converter();
-                        converter.SetCurrentFolder(dropBoxFolder);
+                        converter.SetMtcDeveloperFolder(dropBoxFolder);
                         converter.SetVersionFolder(version);
                         converter.SetDefineChangeDirectoryFlag(defineChangeDirectoryFlag);
                         converter.SetMtcClientFolder(mtcClientFolder);
