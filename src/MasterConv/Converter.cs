@@ -146,8 +146,7 @@ namespace MasterConv
             foreach (string range in tokenRange)
             {
                 string[] token = range.Split('-');
-                int counter = token.Length;
-                switch (counter)
+                switch (token.Length)
                 {
                     case 1:
                         {
@@ -608,7 +607,7 @@ namespace MasterConv
             int lastRowNum = worksheet.LastRowNum;
             rowList.Clear();
             ProcessStateRow(RowRange, lastRowNum);
-            NPOI.SS.UserModel.IRow headerRow = worksheet.GetRow((HeaderRow - 1));
+            NPOI.SS.UserModel.IRow headerRow = worksheet.GetRow(HeaderRow - 1);
 
             ProcessStateHeaderRow(headerRow, columnParamData);
             ProcessStateHeaderRow(headerRow, validationCheckColumnParamData);
@@ -725,14 +724,12 @@ namespace MasterConv
                                             break;
                                         case ColumnParam.ValueType.String:
                                             {
-                                                string ret = formatter.FormatCellValue(cell, evaluator);
-                                                dataList.Add(ret);
+                                                dataList.Add(formatter.FormatCellValue(cell, evaluator));
                                             }
                                             break;
                                         case ColumnParam.ValueType.DateTime:
                                             {
-                                                string ret = cell.DateCellValue.ToString();
-                                                dataList.Add(ret);
+                                                dataList.Add(cell.DateCellValue.ToString());
                                             }
                                             break;
                                         case ColumnParam.ValueType.Time:
@@ -741,8 +738,7 @@ namespace MasterConv
                                                 int h = (int)ts.TotalHours;
                                                 int m = ts.Minutes;
                                                 int s = ts.Seconds;
-                                                string ret = string.Format("{0}:{1}:{2}", h, m, s);
-                                                dataList.Add(ret);
+                                                dataList.Add(string.Format("{0}:{1}:{2}", h, m, s));
                                             }
                                             break;
                                         default:
