@@ -841,22 +841,22 @@ namespace MasterConv
                     {
                         sheetName = System.IO.Path.GetFileNameWithoutExtension(OutputExcelName);
                     }
-                    NPOI.SS.UserModel.ISheet sheet1 = workbook.CreateSheet(sheetName);
+                    NPOI.SS.UserModel.ISheet sheet = workbook.CreateSheet(sheetName);
                     var tokenRange = str.Split(new string[] { System.Environment.NewLine }, StringSplitOptions.None);
                     int rowNo = 0;
                     foreach (string range in tokenRange)
                     {
                         if (range.Length > 0)
                         {
-                            NPOI.SS.UserModel.IRow row = sheet1.GetRow(rowNo);
+                            NPOI.SS.UserModel.IRow row = sheet.GetRow(rowNo);
                             if (row == null)
                             {
-                                row = sheet1.CreateRow(rowNo);
+                                row = sheet.CreateRow(rowNo);
                             }
                             int colNo = 0;
                             int i = 0;
                             bool startDQ = false;
-                            string token2 = string.Empty;
+                            string token = string.Empty;
                             while (i < range.Length)
                             {
                                 char c = range[i++];
@@ -868,19 +868,19 @@ namespace MasterConv
                                 if (c == ',' && !startDQ)
                                 {
                                     {
-                                        SetCell(row, colNo, token2);
+                                        SetCell(row, colNo, token);
                                         colNo++;
-                                        token2 = string.Empty;
+                                        token = string.Empty;
                                     }
                                 }
                                 else
                                 {
-                                    token2 += c.ToString();
+                                    token += c.ToString();
                                 }
                             }
-                            if (token2.Length > 0)
+                            if (token.Length > 0)
                             {
-                                SetCell(row, colNo, token2);
+                                SetCell(row, colNo, token);
                                 colNo++;
                             }
                             rowNo++;
@@ -896,9 +896,9 @@ namespace MasterConv
             {
                 OutputError(ex.Message);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                OutputError(ex2.ToString());
+                OutputError(ex.ToString());
             }
         }
 

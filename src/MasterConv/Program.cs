@@ -92,15 +92,15 @@ namespace MasterConv
                         Console.WriteLine("Warning: Versionが設定されていません。");
                     }
 
-                    string filename2 = filename.Replace("${MTC-Developer}", dropBoxFolder)
-                                                .Replace("${Version}", version)
-                                                .Replace("${MTC-Client}", mtcClientFolder);
-                    string currentFolder = Path.GetDirectoryName(filename2);
+                    string defFile = filename.Replace("${MTC-Developer}", dropBoxFolder)
+                                             .Replace("${Version}", version)
+                                             .Replace("${MTC-Client}", mtcClientFolder);
+                    string currentFolder = Path.GetDirectoryName(defFile);
                     if (string.IsNullOrEmpty(currentFolder))
                     {
                         currentFolder = "./";
                     }
-                    string file = Path.GetFileName(filename2);
+                    string file = Path.GetFileName(defFile);
                     string[] filenames = Directory.GetFiles(currentFolder, file, SearchOption.AllDirectories);
                     string tmpFolder = Environment.CurrentDirectory;
                     foreach (string name in filenames)
